@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using Custos.Util;
-using Custos.Util.App.Debug;
 
 namespace Monitoring
 {

@@ -133,7 +133,7 @@ namespace Monitoring
 				ie = 4;
 			// If this guard fails, Mu_CO2, Mu_HR and Mu_BP keep their previous values, since
 			// nothing here resets them.
-			if (this.co2Graph.Buffers[3].Output != null && this.bloodPressureGraph.Buffers[3].Output != null)
+			if (this.co2Graph.Buffers[3].Output.HasValue && this.bloodPressureGraph.Buffers[3].Output.HasValue)
 			{
 				decimal
 					abm = Membership(this.co2Graph.Buffers[3].Output.Value[0], this.co2Limits[0][af], this.co2Limits[1][af], this.co2Limits[2][af], this.co2Limits[3][af]),
@@ -161,7 +161,7 @@ namespace Monitoring
 			}
 			// Each term is the difference between two readings three buffers apart, ending with
 			// the current reading minus Buffers[2].
-			if (this.temperatureGraph.Buffers[6].Output != null)
+			if (this.temperatureGraph.Buffers[6].Output.HasValue)
 			{
 				decimal
 					dbm = Membership(this.temperatureGraph.Buffers[3].Output.Value[0] - this.temperatureGraph.Buffers[6].Output.Value[0], this.temperatureLimits[0][af], this.temperatureLimits[1][af], this.temperatureLimits[2][af], this.temperatureLimits[3][af]),

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Custos.Util;
-using Custos.Util.App.Debug;
 
 namespace Monitoring
 {

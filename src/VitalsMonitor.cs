@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Custos.Util;
 namespace Monitoring
 {
 public class VitalsMonitor : PipelineNode
