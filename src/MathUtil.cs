@@ -48,7 +48,7 @@ namespace Monitoring
 		/// </summary>
 		public static double Normalize(double value)
 		{
-			return Math.Log(value);
+			return Log(value);
 		}
 		
 		/// <summary>
@@ -56,7 +56,7 @@ namespace Monitoring
 		/// </summary>
 		public static double Magnitude(double value)
 		{
-			return Math.Exp(value);
+			return Exp(value);
 		}
 	}
 }
