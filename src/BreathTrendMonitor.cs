@@ -97,7 +97,9 @@ namespace Monitoring
         {
             medianNode.InputArray.Bind(bufferOutput);
             breathResults = medianNode.MedianResult;
-            // The counters change only when this event fires, not on every Evaluate.
+            // The counters change only when this event fires, not on every Evaluate. Unsubscribing
+            // first keeps a repeated Traverse from counting each breath twice.
+            medianNode.MedianResult.ValueChanged -= handleMedianResult;
             medianNode.MedianResult.ValueChanged += handleMedianResult;
         }
 

@@ -21,10 +21,11 @@ namespace Monitoring
             this.Value = new BindableValue<T>();
             this.Buffers = new SlidingWindow<T>[stageCount];
 
+            // The one-slot feeder is not held in Buffers, which has a slot for each of the
+            // stageCount stages fed from it.
             var currentStage = new SlidingWindow<T>(b => 
                 { 
                     b.Input = Value;
-                    Buffers[0] = b; 
                 }, 1, 1);
             ChildNodes = new List<PipelineNode>();
             ChildNodes.Add(currentStage);

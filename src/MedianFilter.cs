@@ -28,7 +28,8 @@ namespace Monitoring
         }
         public override void Evaluate()
         {
-            if (InputArray.HasValue)
+            // An empty array has no median, so the result is cleared as for a missing input.
+            if (InputArray.HasValue && InputArray.Value.Length > 0)
             {
                 // Sorting a copy keeps the bound input array in its original order.
                 T[] sorted = new T[InputArray.Value.Length];

@@ -117,8 +117,8 @@ namespace Monitoring
         public virtual void SetValue(T newValue)
         {
             // Object.Equals lets reference types use their own Equals override and compares nulls
-            // without throwing.
-            HasChanged = !Object.Equals(newValue, Value);
+            // without throwing. Any value set where none was held counts as a change, even default(T).
+            HasChanged = !HasValue || !Object.Equals(newValue, Value);
             // Value, HasValue and PropertyChanged are touched only when the value really differs.
             if (HasChanged)
             {
@@ -136,8 +136,7 @@ namespace Monitoring
         public void Clear()
         {
             HasValue = false;
-            // Resetting to default(T) means a later SetValue of any non-default value counts as a
-            // change.
+            // With HasValue false, a later SetValue of any value counts as a change.
             Value = default(T);
             if (null != valueCleared) valueCleared(this, EventArgs.Empty);
         }

@@ -32,6 +32,8 @@ public class PriceRunNode : PipelineNode {
             (filter) => {
                 filter.InputArray.Bind(longWindow);
                 median = filter.MedianResult;
+                // Unsubscribing first keeps a repeated Traverse from counting each update twice.
+                filter.MedianResult.ValueChanged -= OnMedianChanged;
                 filter.MedianResult.ValueChanged += OnMedianChanged;
             }));
 

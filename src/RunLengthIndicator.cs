@@ -33,7 +33,8 @@ aNodes.Add(new MedianFilter<Double>((node)=> {
                 node.InputArray.Bind(history);
 // The run counts change only when the median value changes, not on every Evaluate.
 medianValue=node.MedianResult;
-{node.MedianResult.ValueChanged+=new System.EventHandler(OnMedianChanged);}
+{node.MedianResult.ValueChanged-=new System.EventHandler(OnMedianChanged);
+node.MedianResult.ValueChanged+=new System.EventHandler(OnMedianChanged);}
 } ));
             ChildNodes = aNodes;
         }

@@ -46,6 +46,8 @@ public class RunTrendNode : PipelineNode {
             (filter) => {
                 filter.InputArray.Bind(longWindow);
                 median = filter.MedianResult;
+                // Unsubscribing first keeps a repeated Traverse from counting each update twice.
+                filter.MedianResult.ValueChanged -= OnMedianChanged;
                 filter.MedianResult.ValueChanged += OnMedianChanged;
             }));
 
@@ -177,7 +179,10 @@ public class RunTrendNode : PipelineNode {
             inputDeviation.Clear();
 
             IncreaseRunSignal.Clear();
+            TrendUpSignal.Clear();
             DecreaseRunSignal.Clear();
+            TrendDownSignal.Clear();
+            WeakTrendDownSignal.Clear();
         }
     }
 

@@ -122,7 +122,7 @@ namespace Monitoring
 
             if ((flags & 0x0000000000000002) != 0)
             {
-                var des = new DESCryptoServiceProvider();
+                using var des = new DESCryptoServiceProvider();
                 var iv = new byte[8];
                 // An 8-byte IV and an 8-byte key follow the header, so the ciphertext starts at
                 // offset 20.
@@ -163,7 +163,7 @@ namespace Monitoring
                 
                 decryptedBuffer.Position = 0L;
                 decryptedBuffer.SetLength(0L);
-                var decryptor = des.CreateDecryptor();
+                using var decryptor = des.CreateDecryptor();
                 int inputBlockSize = decryptor.InputBlockSize;
                 int outputBlockSize = decryptor.OutputBlockSize;
                 var outputBlock = new byte[decryptor.OutputBlockSize];
@@ -194,8 +194,7 @@ namespace Monitoring
 
             if ((flags & 0x0000000000000008) != 0)
             {
-                // Any failure while inflating is swallowed. Result then still holds the decrypted
-                // buffer, or null.
+                // A failure while inflating is rethrown, so undecoded bytes are never returned.
                 try
                 {
                     if(null == inflatedBuffer)
@@ -212,7 +211,8 @@ namespace Monitoring
                     
                     inflatedBuffer.Position = 0L;
                     inflatedBuffer.SetLength(0L);
-                    var inflater = new DeflateStream(source, CompressionMode.Decompress);
+                    // leaveOpen keeps the caller's stream and the shared buffer usable after disposal.
+                    using var inflater = new DeflateStream(source, CompressionMode.Decompress, true);
 
                     int chunkSize = 1000;
                     var chunk = new byte[chunkSize];
@@ -220,15 +220,16 @@ namespace Monitoring
 
                     do
                     {
-                        // Reading stops at the first read that returns fewer than 1000 bytes.
+                        // A read may return fewer than 1000 bytes before the end; only 0 ends it.
                         bytesRead = inflater.Read(chunk, 0, chunkSize);
                         if (bytesRead > 0) inflatedBuffer.Write(chunk, 0, bytesRead);
-                    } while (bytesRead >= chunkSize);
+                    } while (bytesRead > 0);
                     
                     result = inflatedBuffer;
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
 

@@ -176,16 +176,16 @@ public class VitalsMonitor : PipelineNode
         new List<PipelineNode>();
         // Children run in list order on both Traverse and Evaluate. Each Init method reads a field
         // that an earlier one sets (InitMprrWindow reads MPRR, InitMprrMean reads mprrWindow,
-        // InitCo2Sum reads co2Window), and each producer must evaluate before its consumer, so
-        // keep this order.
+        // InitCo2Sum reads co2Window), and each producer must evaluate before its consumer (the
+        // CO2 sum sets IsOnBypass2, which bypassWindow reads), so keep this order.
         d.Add(new VitalsMonitor.MprrNode(InitMprr));
         d.Add(new VitalsMonitor.SysDiaMeanNode(InitSysDiaMean));
         d.Add(new SlidingWindow<double>(InitMprrWindow, 31, 1));
         d.Add(new MeanNode<double>(InitMprrMean));
-        d.Add(new SlidingWindow<int>(InitBypassWindow, 17, 1));
-        d.Add(new SlidingWindow<int>(InitBypassOverflowWindow, 1, 1));
         d.Add(new SlidingWindow<double>(InitCo2Window, 6, 1));
         d.Add(new SumNode<double>(InitCo2Sum));
+        d.Add(new SlidingWindow<int>(InitBypassWindow, 17, 1));
+        d.Add(new SlidingWindow<int>(InitBypassOverflowWindow, 1, 1));
         d.Add(new SumNode<int>(InitBypassSum));
         ChildNodes = d;
     }

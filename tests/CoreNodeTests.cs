@@ -51,6 +51,10 @@ namespace Monitoring.Tests
             median.InputArray.SetValue(new double[] { 4, 1, 3, 2 });
             median.Evaluate();
             Assert.Equal(2.5d, median.MedianResult.Value);
+
+            median.InputArray.SetValue(new double[0]);
+            median.Evaluate();
+            Assert.False(median.MedianResult.HasValue);
         }
 
         [Fact]
@@ -127,6 +131,13 @@ namespace Monitoring.Tests
             graph.Evaluate();
             Assert.Equal(new[] { 3, 4 }, graph.Buffers[0].Output.Value);
             Assert.Equal(new[] { 1, 2 }, graph.Buffers[1].Output.Value);
+
+            // With no stages only the one-slot feeder runs, and Buffers stays empty.
+            var feederOnly = new BufferGraph<int>(null, 0, 2);
+            feederOnly.Traverse();
+            feederOnly.Value.SetValue(1);
+            feederOnly.Evaluate();
+            Assert.Empty(feederOnly.Buffers);
         }
 
         [Fact]

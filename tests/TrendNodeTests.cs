@@ -38,8 +38,8 @@ namespace Monitoring.Tests
                 }
                 if (monitor.VentilatorAlert.Value) alerts.Add(reading);
             }
-            // The last bypass flag, raised at reading 40, leaves the 17-slot window at reading 58.
-            Assert.Equal(new[] { 58 }, alerts);
+            // The last bypass flag, raised at reading 40, leaves the 17-slot window at reading 57.
+            Assert.Equal(new[] { 57 }, alerts);
         }
 
         [Fact]
@@ -68,13 +68,20 @@ namespace Monitoring.Tests
         public void BreathTrendMonitorCountsRunsAgainstTheMedianOfEarlierBreaths()
         {
             var monitor = new BreathTrendMonitor(5);
+            var twice = new BreathTrendMonitor(5);
             monitor.Traverse();
+            twice.Traverse();
+            twice.Traverse();
             for (int reading = 1; reading <= 36; reading++)
             {
                 Assert.False(monitor.EBM12.Value);
                 monitor.CO2_ET.SetValue(4.0);
+                twice.CO2_ET.SetValue(4.0);
                 monitor.Evaluate();
+                twice.Evaluate();
             }
+            // A second Traverse counts each breath once, as the first does.
+            Assert.Equal(monitor.DecreaseCount, twice.DecreaseCount);
             // A breath equal to the median extends the low run, from reading 31 to 36.
             Assert.True(monitor.EBM12.Value);
             Assert.False(monitor.EBM11.Value);
@@ -93,13 +100,19 @@ namespace Monitoring.Tests
         public void RunTrendNodeCountsRunsAndFlagsAFallAgainstTheShortWindow()
         {
             var node = new RunTrendNode(5);
+            var twice = new RunTrendNode(5);
             node.Traverse();
+            twice.Traverse();
+            twice.Traverse();
             for (int reading = 1; reading <= 36; reading++)
             {
                 Assert.False(node.IncreaseRunSignal.Value);
                 node.InputSeries.SetValue(99.6);
+                twice.InputSeries.SetValue(99.6);
                 node.Evaluate();
+                twice.Evaluate();
             }
+            Assert.Equal(node.IncreaseCount, twice.IncreaseCount);
             // A reading equal to the median extends both runs.
             Assert.True(node.IncreaseRunSignal.Value);
             Assert.True(node.DecreaseRunSignal.Value);
@@ -114,6 +127,13 @@ namespace Monitoring.Tests
             Assert.True(node.TrendDownSignal.Value);
             Assert.True(node.WeakTrendDownSignal.Value);
             Assert.False(node.TrendUpSignal.Value);
+
+            // A missing reading clears the trend signals with the run signals.
+            node.InputSeries.HasValue = false;
+            node.Evaluate();
+            Assert.False(node.DecreaseRunSignal.HasValue);
+            Assert.False(node.TrendDownSignal.HasValue);
+            Assert.False(node.WeakTrendDownSignal.HasValue);
         }
 
         [Fact]
@@ -146,13 +166,20 @@ namespace Monitoring.Tests
         public void PriceRunNodeFlagsTroughAndPeakRuns()
         {
             var node = new PriceRunNode(3);
+            var twice = new PriceRunNode(3);
             node.Traverse();
+            twice.Traverse();
+            twice.Traverse();
             for (int reading = 1; reading <= 34; reading++)
             {
                 Assert.False(node.TroughRunSignal.Value);
+                Assert.False(twice.TroughRunSignal.Value);
                 node.PriceSeries.SetValue(10);
+                twice.PriceSeries.SetValue(10);
                 node.Evaluate();
+                twice.Evaluate();
             }
+            Assert.Equal(node.DecreaseCount, twice.DecreaseCount);
             Assert.True(node.TroughRunSignal.Value);
             Assert.False(node.PeakRunSignal.Value);
 
@@ -170,13 +197,19 @@ namespace Monitoring.Tests
         public void RunLengthIndicatorCountsRunsAndFlagsAFallFromAHighLevel()
         {
             var indicator = new RunLengthIndicator(5);
+            var twice = new RunLengthIndicator(5);
             indicator.Traverse();
+            twice.Traverse();
+            twice.Traverse();
             for (int reading = 1; reading <= 36; reading++)
             {
                 Assert.False(indicator.EBM1.Value);
                 indicator.PSYS.SetValue(160);
+                twice.PSYS.SetValue(160);
                 indicator.Evaluate();
+                twice.Evaluate();
             }
+            Assert.Equal(indicator.IncreaseCount, twice.IncreaseCount);
             // A reading equal to the median extends both runs.
             Assert.True(indicator.EBM1.Value);
             Assert.True(indicator.EBM3.Value);
