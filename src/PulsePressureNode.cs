@@ -40,51 +40,51 @@ namespace Monitoring
 			System.Collections.Generic.List<
 				PipelineNode>
 
-			@object
+			childNodes
 			=
 			new System.Collections.Generic.List<
 				PipelineNode>();
             
-			@object.Add(
+			childNodes.Add(
 				new
 				SlidingWindow<System.Int16>(
 					this.ConfigurePulseWindow,
 					200));
 				
-			@object.Add(
+			childNodes.Add(
 				new
 				MaximumFilter<System.Int16>(
 					this.ConfigureMaxPulse));
 
-			@object.Add(
+			childNodes.Add(
 				new
 				MinimumFilter<System.Int16>(
 					this.ConfigureMinPulse));
 			
-			@object.Add(
+			childNodes.Add(
 				new
 				PulseRangeNode(
 					this.ConfigurePulseRange));
 
-			@object.Add(
+			childNodes.Add(
 				new
 				SlidingWindow<System.Double>(
 					this.ConfigureVariationWindow,
 					5));
 
-			@object.Add(
+			childNodes.Add(
 				new
 				MaximumFilter<System.Double>(
 					this.ConfigureMaxVariation));
 
-			@object.Add(
+			childNodes.Add(
 				new
 				MinimumFilter<System.Double>(
 					this.ConfigureMinVariation));
 
 			this.ChildNodes
 			=
-			@object;
+			childNodes;
 		}
 
 		public
@@ -191,22 +191,22 @@ namespace Monitoring
 			System.Collections.Generic.IEnumerator<
 				PipelineNode>
 
-			@object
+			enumerator
 			=
 			this.ChildNodes.GetEnumerator();
 
 			try
 			{
-				while(@object.MoveNext())
+				while(enumerator.MoveNext())
 				{
-					@object.Current.Evaluate();
+					enumerator.Current.Evaluate();
 				}
 			}
 			finally
 			{
-				if(@object != null)
+				if(enumerator != null)
 
-					@object.Dispose();
+					enumerator.Dispose();
 			}
 
 			// When either bound has no value, the previous percentage is kept, not cleared.
@@ -252,22 +252,22 @@ namespace Monitoring
 			System.Collections.Generic.IEnumerator<
 				PipelineNode>
 
-			@object
+			enumerator
 			=
 			this.ChildNodes.GetEnumerator();
 
 			try
 			{
-				while(@object.MoveNext())
+				while(enumerator.MoveNext())
 				{
-					@object.Current.Traverse();
+					enumerator.Current.Traverse();
 				}
 			}
 			finally
 			{
-				if(@object != null)
+				if(enumerator != null)
                 
-					@object.Dispose();
+					enumerator.Dispose();
 			}
 		}
 
