@@ -118,7 +118,7 @@ namespace Monitoring
                 IncreaseCount = 0;
 
             // Readings between 0 and the median extend the low run; any other reading resets it.
-            if (MathUtil.IsInBounds(CO2_ET.Value, 0d, breathResults.Value))
+            if (MathUtil.IsBetween(CO2_ET.Value, 0d, breathResults.Value))
                 DecreaseCount += 1;
             else
                 DecreaseCount = 0;

@@ -22,16 +22,6 @@ namespace Monitoring
 			return value.IsBetween<T>(low, high);
 		}
 		
-		public static bool InRange<T>(T value, T low, T high) where T : IComparable<T>
-		{
-			return IsBetween<T>(value, low, high);
-		}
-		
-		public static bool IsInBounds(double value, double low, double high)
-		{
-			return IsBetween<double>(value, low, high);
-		}
-		
 		public static double Log(double value)
 		{
 			return Math.Log(value);
@@ -40,23 +30,6 @@ namespace Monitoring
 		public static double Exp(double value)
 		{
 			return Math.Exp(value);
-		}
-		
-		/// <summary>
-		/// The natural logarithm, so Magnitude(Normalize(a) + Normalize(b)) is a * b for positive
-		/// a and b.
-		/// </summary>
-		public static double Normalize(double value)
-		{
-			return Log(value);
-		}
-		
-		/// <summary>
-		/// e to the power of value; the inverse of Normalize.
-		/// </summary>
-		public static double Magnitude(double value)
-		{
-			return Exp(value);
 		}
 	}
 }

@@ -58,7 +58,7 @@ public Int32 DecreaseCount { get; private set; }
 private void OnMedianChanged(Object sender, System.EventArgs e)
         {
             //Compute the test condition for an up-run
-Boolean outsideRange = !MathUtil.InRange<Double>(PSYS.Value, medianValue.Value, 220d);
+Boolean outsideRange = !MathUtil.IsBetween<Double>(PSYS.Value, medianValue.Value, 220d);
 //If the run has continued, increment the run up length
 if (!outsideRange)
 {
@@ -67,7 +67,7 @@ IncreaseCount = IncreaseCount + 1;
 }
 else IncreaseCount = 0;
             //Compute the test condition for a down-run
-outsideRange = !MathUtil.InRange<Double>(PSYS.Value, 0d, medianValue.Value);
+outsideRange = !MathUtil.IsBetween<Double>(PSYS.Value, 0d, medianValue.Value);
 //If the run has continued, increment the run down length
 if (!outsideRange)
 {
@@ -96,10 +96,10 @@ Double logFall = MathUtil.Log(fallingRatio.Value);
 // For positive ratios this is their product: a rising ratio of 2 and a falling ratio of 1.5 give
 // 3.
 Double combined = MathUtil.Exp(logRise+logFall);
-EBM2.SetValue(PSYS.Value>recentValues.Value[0]&&MathUtil.InRange<Double>(combined,2d,5d));
+EBM2.SetValue(PSYS.Value>recentValues.Value[0]&&MathUtil.IsBetween<Double>(combined,2d,5d));
 EBM2b.SetValue(PSYS.Value>recentValues.Value[0]&&combined>3d);
 EBM3.SetValue(DecreaseCount>LengthOfRun);
-EBM4.SetValue(PSYS.Value<recentValues.Value[0]&&MathUtil.InRange<Double>(combined,1d,5d));
+EBM4.SetValue(PSYS.Value<recentValues.Value[0]&&MathUtil.IsBetween<Double>(combined,1d,5d));
 }
 }
 else

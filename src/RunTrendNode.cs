@@ -152,9 +152,9 @@ public class RunTrendNode : PipelineNode {
                 // is first true on the sixth.
                 IncreaseRunSignal.SetValue((IncreaseCount > LengthOfRun));
 
-                var normalizedLevel = MathUtil.Normalize(levelDeviation.Value);
-                var normalizedInput = MathUtil.Normalize(inputDeviation.Value);
-                var combinedDeviation = MathUtil.Magnitude(normalizedLevel + normalizedInput);
+                var logLevel = MathUtil.Log(levelDeviation.Value);
+                var logInput = MathUtil.Log(inputDeviation.Value);
+                var combinedDeviation = MathUtil.Exp(logLevel + logInput);
                 // Up and down trends split on whether the input is above or below the short-window
                 // value.
                 TrendUpSignal.SetValue(InputSeries.Value > shortWindow.Value[0] && MathUtil.IsBetween(combinedDeviation, 2, 5));
