@@ -85,14 +85,14 @@ namespace Monitoring
 		public PatientMonitor()
 		{
 			// Each limits table has four rows, the corners a, b, c, d of a trapezoid, and five
-			// columns, one per reading from oldest to current. new decimal(26, 0, 0, false, 1) is
-			// 2.6, so the first CO2 column is 0, 5, 11, 11.5.
-			this.co2Limits = new[] { new[] { new decimal(0), new decimal(26, 0, 0, false, 1), new decimal(52, 0, 0, false, 1), new decimal(78, 0, 0, false, 1), new decimal(104, 0, 0, false, 1) }, new[] { new decimal(5), new decimal(66, 0, 0, false, 1), new decimal(82, 0, 0, false, 1), new decimal(98, 0, 0, false, 1), new decimal(114, 0, 0, false, 1) }, new[] { new decimal(11), new decimal(114, 0, 0, false, 1), new decimal(118, 0, 0, false, 1), new decimal(122, 0, 0, false, 1), new decimal(126, 0, 0, false, 1) }, new[] { new decimal(115, 0, 0, false, 1), new decimal(118, 0, 0, false, 1), new decimal(121, 0, 0, false, 1), new decimal(124, 0, 0, false, 1), new decimal(127, 0, 0, false, 1) } };
-			this.heartRateLimits = new[] { new[] { new decimal(0), new decimal(36), new decimal(72), new decimal(108), new decimal(144) }, new[] { new decimal(60), new decimal(84), new decimal(108), new decimal(132), new decimal(156) }, new[] { new decimal(160), new decimal(164), new decimal(168), new decimal(172), new decimal(176) }, new[] { new decimal(170), new decimal(172), new decimal(174), new decimal(176), new decimal(178) } };
-			this.bloodPressureLimits = new[] { new[] { new decimal(80), new decimal(86), new decimal(92), new decimal(98), new decimal(104) }, new[] { new decimal(100), new decimal(106), new decimal(112), new decimal(118), new decimal(124) }, new[] { new decimal(130), new decimal(136), new decimal(142), new decimal(148), new decimal(154) }, new[] { new decimal(160), new decimal(168), new decimal(176), new decimal(184), new decimal(192) } };
+			// columns, one per reading from oldest to current. The first CO2 column is 0, 5, 11,
+			// 11.5.
+			this.co2Limits = new[] { new[] { 0m, 2.6m, 5.2m, 7.8m, 10.4m }, new[] { 5m, 6.6m, 8.2m, 9.8m, 11.4m }, new[] { 11m, 11.4m, 11.8m, 12.2m, 12.6m }, new[] { 11.5m, 11.8m, 12.1m, 12.4m, 12.7m } };
+			this.heartRateLimits = new[] { new[] { 0m, 36m, 72m, 108m, 144m }, new[] { 60m, 84m, 108m, 132m, 156m }, new[] { 160m, 164m, 168m, 172m, 176m }, new[] { 170m, 172m, 174m, 176m, 178m } };
+			this.bloodPressureLimits = new[] { new[] { 80m, 86m, 92m, 98m, 104m }, new[] { 100m, 106m, 112m, 118m, 124m }, new[] { 130m, 136m, 142m, 148m, 154m }, new[] { 160m, 168m, 176m, 184m, 192m } };
 			// Every temperature column is 0, 0.25, 1, 1.5. These limits rate changes between
 			// readings, not raw temperatures.
-			this.temperatureLimits = new[] { new[] { new decimal(0), new decimal(0), new decimal(0), new decimal(0), new decimal(0) }, new[] { new decimal(25, 0, 0, false, 2), new decimal(25, 0, 0, false, 2), new decimal(25, 0, 0, false, 2), new decimal(25, 0, 0, false, 2), new decimal(25, 0, 0, false, 2) }, new[] { new decimal(1), new decimal(1), new decimal(1), new decimal(1), new decimal(1) }, new[] { new decimal(15, 0, 0, false, 1), new decimal(15, 0, 0, false, 1), new decimal(15, 0, 0, false, 1), new decimal(15, 0, 0, false, 1), new decimal(15, 0, 0, false, 1) } };
+			this.temperatureLimits = new[] { new[] { 0m, 0m, 0m, 0m, 0m }, new[] { 0.25m, 0.25m, 0.25m, 0.25m, 0.25m }, new[] { 1m, 1m, 1m, 1m, 1m }, new[] { 1.5m, 1.5m, 1.5m, 1.5m, 1.5m } };
 			this.CO2 = new BindableValue<decimal>();
 			this.HR = new BindableValue<decimal>();
 			this.BP = new BindableValue<decimal>();
@@ -123,53 +123,53 @@ namespace Monitoring
 			// Children are evaluated first so the buffer outputs reflect this step before they are
 			// rated.
 			foreach (PipelineNode n in ChildNodes) n.Evaluate();
-			// These name the limit columns. Column af pairs with the oldest buffer and ie with the
-			// current value.
+			// These name the limit columns, from the one paired with the oldest buffer to the one
+			// paired with the current value.
 			int
-				af = 0,
-				be = 1,
-				ce = 2,
-				de = 3,
-				ie = 4;
+				oldestColumn = 0,
+				secondColumn = 1,
+				thirdColumn = 2,
+				fourthColumn = 3,
+				currentColumn = 4;
 			// If this guard fails, Mu_CO2, Mu_HR and Mu_BP keep their previous values, since
 			// nothing here resets them.
 			if (this.co2Graph.Buffers[3].Output.HasValue && this.bloodPressureGraph.Buffers[3].Output.HasValue)
 			{
 				decimal
-					abm = Membership(this.co2Graph.Buffers[3].Output.Value[0], this.co2Limits[0][af], this.co2Limits[1][af], this.co2Limits[2][af], this.co2Limits[3][af]),
-					acm = Membership(this.co2Graph.Buffers[2].Output.Value[0], this.co2Limits[0][be], this.co2Limits[1][be], this.co2Limits[2][be], this.co2Limits[3][be]),
-					adm = Membership(this.co2Graph.Buffers[1].Output.Value[0], this.co2Limits[0][ce], this.co2Limits[1][ce], this.co2Limits[2][ce], this.co2Limits[3][ce]),
-					aem = Membership(this.co2Graph.Buffers[0].Output.Value[0], this.co2Limits[0][de], this.co2Limits[1][de], this.co2Limits[2][de], this.co2Limits[3][de]),
-					afm = Membership(this.CO2.Value, this.co2Limits[0][ie], this.co2Limits[1][ie], this.co2Limits[2][ie], this.co2Limits[3][ie]);
-				Mu_CO2.SetValue((abm + acm + adm + aem + afm) / 5);
+					co2OldestRating = Membership(this.co2Graph.Buffers[3].Output.Value[0], this.co2Limits[0][oldestColumn], this.co2Limits[1][oldestColumn], this.co2Limits[2][oldestColumn], this.co2Limits[3][oldestColumn]),
+					co2SecondRating = Membership(this.co2Graph.Buffers[2].Output.Value[0], this.co2Limits[0][secondColumn], this.co2Limits[1][secondColumn], this.co2Limits[2][secondColumn], this.co2Limits[3][secondColumn]),
+					co2ThirdRating = Membership(this.co2Graph.Buffers[1].Output.Value[0], this.co2Limits[0][thirdColumn], this.co2Limits[1][thirdColumn], this.co2Limits[2][thirdColumn], this.co2Limits[3][thirdColumn]),
+					co2FourthRating = Membership(this.co2Graph.Buffers[0].Output.Value[0], this.co2Limits[0][fourthColumn], this.co2Limits[1][fourthColumn], this.co2Limits[2][fourthColumn], this.co2Limits[3][fourthColumn]),
+					co2CurrentRating = Membership(this.CO2.Value, this.co2Limits[0][currentColumn], this.co2Limits[1][currentColumn], this.co2Limits[2][currentColumn], this.co2Limits[3][currentColumn]);
+				Mu_CO2.SetValue((co2OldestRating + co2SecondRating + co2ThirdRating + co2FourthRating + co2CurrentRating) / 5);
 
 				decimal
-					bbm = Membership(this.heartRateGraph.Buffers[3].Output.Value[0], this.heartRateLimits[0][af], this.heartRateLimits[1][af], this.heartRateLimits[2][af], this.heartRateLimits[3][af]),
-					bcm = Membership(this.heartRateGraph.Buffers[2].Output.Value[0], this.heartRateLimits[0][be], this.heartRateLimits[1][be], this.heartRateLimits[2][be], this.heartRateLimits[3][be]),
-					bdm = Membership(this.heartRateGraph.Buffers[1].Output.Value[0], this.heartRateLimits[0][ce], this.heartRateLimits[1][ce], this.heartRateLimits[2][ce], this.heartRateLimits[3][ce]),
-					bem = Membership(this.heartRateGraph.Buffers[0].Output.Value[0], this.heartRateLimits[0][de], this.heartRateLimits[1][de], this.heartRateLimits[2][de], this.heartRateLimits[3][de]),
-					bfm = Membership(this.HR.Value, this.heartRateLimits[0][ie], this.heartRateLimits[1][ie], this.heartRateLimits[2][ie], this.heartRateLimits[3][ie]);
-				Mu_HR.SetValue((bbm + bcm + bdm + bem + bfm) / 5);
+					heartRateOldestRating = Membership(this.heartRateGraph.Buffers[3].Output.Value[0], this.heartRateLimits[0][oldestColumn], this.heartRateLimits[1][oldestColumn], this.heartRateLimits[2][oldestColumn], this.heartRateLimits[3][oldestColumn]),
+					heartRateSecondRating = Membership(this.heartRateGraph.Buffers[2].Output.Value[0], this.heartRateLimits[0][secondColumn], this.heartRateLimits[1][secondColumn], this.heartRateLimits[2][secondColumn], this.heartRateLimits[3][secondColumn]),
+					heartRateThirdRating = Membership(this.heartRateGraph.Buffers[1].Output.Value[0], this.heartRateLimits[0][thirdColumn], this.heartRateLimits[1][thirdColumn], this.heartRateLimits[2][thirdColumn], this.heartRateLimits[3][thirdColumn]),
+					heartRateFourthRating = Membership(this.heartRateGraph.Buffers[0].Output.Value[0], this.heartRateLimits[0][fourthColumn], this.heartRateLimits[1][fourthColumn], this.heartRateLimits[2][fourthColumn], this.heartRateLimits[3][fourthColumn]),
+					heartRateCurrentRating = Membership(this.HR.Value, this.heartRateLimits[0][currentColumn], this.heartRateLimits[1][currentColumn], this.heartRateLimits[2][currentColumn], this.heartRateLimits[3][currentColumn]);
+				Mu_HR.SetValue((heartRateOldestRating + heartRateSecondRating + heartRateThirdRating + heartRateFourthRating + heartRateCurrentRating) / 5);
 
 				decimal
-					cbm = Membership(this.bloodPressureGraph.Buffers[3].Output.Value[0], this.bloodPressureLimits[0][af], this.bloodPressureLimits[1][af], this.bloodPressureLimits[2][af], this.bloodPressureLimits[3][af]),
-					ccm = Membership(this.bloodPressureGraph.Buffers[2].Output.Value[0], this.bloodPressureLimits[0][be], this.bloodPressureLimits[1][be], this.bloodPressureLimits[2][be], this.bloodPressureLimits[3][be]),
-					cdm = Membership(this.bloodPressureGraph.Buffers[1].Output.Value[0], this.bloodPressureLimits[0][ce], this.bloodPressureLimits[1][ce], this.bloodPressureLimits[2][ce], this.bloodPressureLimits[3][ce]),
-					cem = Membership(this.bloodPressureGraph.Buffers[0].Output.Value[0], this.bloodPressureLimits[0][de], this.bloodPressureLimits[1][de], this.bloodPressureLimits[2][de], this.bloodPressureLimits[3][de]),
-					cfm = Membership(this.BP.Value, this.bloodPressureLimits[0][ie], this.bloodPressureLimits[1][ie], this.bloodPressureLimits[2][ie], this.bloodPressureLimits[3][ie]);
-				Mu_BP.SetValue((cbm + ccm + cdm + cem + cfm) / 5);
+					bloodPressureOldestRating = Membership(this.bloodPressureGraph.Buffers[3].Output.Value[0], this.bloodPressureLimits[0][oldestColumn], this.bloodPressureLimits[1][oldestColumn], this.bloodPressureLimits[2][oldestColumn], this.bloodPressureLimits[3][oldestColumn]),
+					bloodPressureSecondRating = Membership(this.bloodPressureGraph.Buffers[2].Output.Value[0], this.bloodPressureLimits[0][secondColumn], this.bloodPressureLimits[1][secondColumn], this.bloodPressureLimits[2][secondColumn], this.bloodPressureLimits[3][secondColumn]),
+					bloodPressureThirdRating = Membership(this.bloodPressureGraph.Buffers[1].Output.Value[0], this.bloodPressureLimits[0][thirdColumn], this.bloodPressureLimits[1][thirdColumn], this.bloodPressureLimits[2][thirdColumn], this.bloodPressureLimits[3][thirdColumn]),
+					bloodPressureFourthRating = Membership(this.bloodPressureGraph.Buffers[0].Output.Value[0], this.bloodPressureLimits[0][fourthColumn], this.bloodPressureLimits[1][fourthColumn], this.bloodPressureLimits[2][fourthColumn], this.bloodPressureLimits[3][fourthColumn]),
+					bloodPressureCurrentRating = Membership(this.BP.Value, this.bloodPressureLimits[0][currentColumn], this.bloodPressureLimits[1][currentColumn], this.bloodPressureLimits[2][currentColumn], this.bloodPressureLimits[3][currentColumn]);
+				Mu_BP.SetValue((bloodPressureOldestRating + bloodPressureSecondRating + bloodPressureThirdRating + bloodPressureFourthRating + bloodPressureCurrentRating) / 5);
 			}
 			// Each term is the difference between two readings three buffers apart, ending with
 			// the current reading minus Buffers[2].
 			if (this.temperatureGraph.Buffers[6].Output.HasValue)
 			{
 				decimal
-					dbm = Membership(this.temperatureGraph.Buffers[3].Output.Value[0] - this.temperatureGraph.Buffers[6].Output.Value[0], this.temperatureLimits[0][af], this.temperatureLimits[1][af], this.temperatureLimits[2][af], this.temperatureLimits[3][af]),
-					ecm = Membership(this.temperatureGraph.Buffers[2].Output.Value[0] - this.temperatureGraph.Buffers[5].Output.Value[0], this.temperatureLimits[0][be], this.temperatureLimits[1][be], this.temperatureLimits[2][be], this.temperatureLimits[3][be]),
-					fdm = Membership(this.temperatureGraph.Buffers[1].Output.Value[0] - this.temperatureGraph.Buffers[4].Output.Value[0], this.temperatureLimits[0][ce], this.temperatureLimits[1][ce], this.temperatureLimits[2][ce], this.temperatureLimits[3][ce]),
-					gem = Membership(this.temperatureGraph.Buffers[0].Output.Value[0] - this.temperatureGraph.Buffers[3].Output.Value[0], this.temperatureLimits[0][de], this.temperatureLimits[1][de], this.temperatureLimits[2][de], this.temperatureLimits[3][de]),
-					hfm = Membership(this.Temperature.Value - this.temperatureGraph.Buffers[2].Output.Value[0], this.temperatureLimits[0][ie], this.temperatureLimits[1][ie], this.temperatureLimits[2][ie], this.temperatureLimits[3][ie]);
-				Mu_Temp.SetValue((dbm + ecm + fdm + gem + hfm) / 5);
+					temperatureOldestRating = Membership(this.temperatureGraph.Buffers[3].Output.Value[0] - this.temperatureGraph.Buffers[6].Output.Value[0], this.temperatureLimits[0][oldestColumn], this.temperatureLimits[1][oldestColumn], this.temperatureLimits[2][oldestColumn], this.temperatureLimits[3][oldestColumn]),
+					temperatureSecondRating = Membership(this.temperatureGraph.Buffers[2].Output.Value[0] - this.temperatureGraph.Buffers[5].Output.Value[0], this.temperatureLimits[0][secondColumn], this.temperatureLimits[1][secondColumn], this.temperatureLimits[2][secondColumn], this.temperatureLimits[3][secondColumn]),
+					temperatureThirdRating = Membership(this.temperatureGraph.Buffers[1].Output.Value[0] - this.temperatureGraph.Buffers[4].Output.Value[0], this.temperatureLimits[0][thirdColumn], this.temperatureLimits[1][thirdColumn], this.temperatureLimits[2][thirdColumn], this.temperatureLimits[3][thirdColumn]),
+					temperatureFourthRating = Membership(this.temperatureGraph.Buffers[0].Output.Value[0] - this.temperatureGraph.Buffers[3].Output.Value[0], this.temperatureLimits[0][fourthColumn], this.temperatureLimits[1][fourthColumn], this.temperatureLimits[2][fourthColumn], this.temperatureLimits[3][fourthColumn]),
+					temperatureCurrentRating = Membership(this.Temperature.Value - this.temperatureGraph.Buffers[2].Output.Value[0], this.temperatureLimits[0][currentColumn], this.temperatureLimits[1][currentColumn], this.temperatureLimits[2][currentColumn], this.temperatureLimits[3][currentColumn]);
+				Mu_Temp.SetValue((temperatureOldestRating + temperatureSecondRating + temperatureThirdRating + temperatureFourthRating + temperatureCurrentRating) / 5);
 			}
 			// A zero temperature rating adds nothing to the sum, so the mean is taken over the
 			// other three. For example, 0.6 + 0.9 + 0.9 + 0 gives 2.4 / 3 = 0.8, not 0.6.
@@ -179,12 +179,12 @@ namespace Monitoring
 				Mean_Mu.SetValue((Mu_BP.Value + Mu_CO2.Value + Mu_HR.Value + Mu_Temp.Value) / 4);
 			// The thresholds are 0.7 for the mean rating and 37.5 for the temperature. Both
 			// conditions must hold, so a high temperature alone never raises the alert.
-			AlertHyperpyrexia.SetValue(Mean_Mu.Value > new decimal(7, 0, 0, false, 1) && (Temperature.Value > new decimal(375, 0, 0, false, 1) || Temperature.Value < new decimal(0)));
+			AlertHyperpyrexia.SetValue(Mean_Mu.Value > 0.7m && (Temperature.Value > 37.5m || Temperature.Value < 0m));
 		}
 		/// <summary>
 		/// This is a trapezoid rating: it rises from a to b, holds at 1 from b to c and falls from
-		/// c to d. With heart-rate column ie (144, 156, 176, 178), a value of 150 on the rising
-		/// edge gives (150 - 144) / 12 = 0.5.
+		/// c to d. With the current heart-rate column (144, 156, 176, 178), a value of 150 on the
+		/// rising edge gives (150 - 144) / 12 = 0.5.
 		/// </summary>
 		private decimal Membership(decimal value, decimal a, decimal b, decimal c, decimal d)
 		{
@@ -192,7 +192,7 @@ namespace Monitoring
 		}
 		private decimal RisingEdge(decimal value, decimal a, decimal b)
 		{
-			return MathUtil.IsInRange<decimal>(value, a, b) ? Ratio(value, a, b) : new decimal(0);
+			return MathUtil.IsInRange<decimal>(value, a, b) ? Ratio(value, a, b) : 0m;
 		}
 		private decimal Plateau(decimal value, decimal b, decimal c)
 		{
@@ -200,7 +200,7 @@ namespace Monitoring
 		}
 		private decimal FallingEdge(decimal value, decimal c, decimal d)
 		{
-			return MathUtil.IsInRange<decimal>(value, c, d) ? new decimal(1) - Ratio(value, c, d) : new decimal(0);
+			return MathUtil.IsInRange<decimal>(value, c, d) ? 1m - Ratio(value, c, d) : 0m;
 		}
 		/// <summary>
 		/// At or above high this returns 0, so at a shared corner the edge does not add 1 on top of
@@ -209,7 +209,7 @@ namespace Monitoring
 		/// </summary>
 		private decimal Ratio(decimal value, decimal low, decimal high)
 		{
-			return value >= high ? new decimal(0) : (value - low) / (high - low);
+			return value >= high ? 0m : (value - low) / (high - low);
 		}
 		/// <summary>
 		/// Invoke the traversal callback and visit the child nodes.
