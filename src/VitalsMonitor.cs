@@ -48,42 +48,36 @@ public class VitalsMonitor : PipelineNode
     private ObservableValue<int> isOnBypass2;
     private void OnCo2SumChanged(object sender, System.EventArgs e)
     {
-        ObservableValue<int> d = IsOnBypass2;
         // A sum below 600 means an average under 100 if co2Window holds 6 samples. This runs only
         // when the CO2 sum changes, so a change in IsOnBypass1 alone does not update IsOnBypass2.
-        int j = (IsOnBypass1.Value == 1 && co2Sum.SumResult.HasValue && co2Sum.SumResult.Value < 600.0) ? 1 : 0;
-        d.SetValue(j);
+        IsOnBypass2.SetValue((IsOnBypass1.Value == 1 && co2Sum.SumResult.HasValue && co2Sum.SumResult.Value < 600.0) ? 1 : 0);
     }
     private void OnMprrMeanChanged(object sender, System.EventArgs e)
     {
-        ObservableValue<int> d = IsOnBypass1;
         // The ratio must average above 3.0 to count. Both fallbacks above yield exactly 3.0, so
         // they never push the mean over the threshold by themselves.
-        int i = (mprrMean.MeanResult.Value > 3.0 || SysDiaMean.AreEqual.Value == 1) ? 1 : 0;
-        d.SetValue(i);
+        IsOnBypass1.SetValue((mprrMean.MeanResult.Value > 3.0 || SysDiaMean.AreEqual.Value == 1) ? 1 : 0);
     }
     public override void Evaluate()
     {
-        foreach (PipelineNode d in ChildNodes) {
-            d.Evaluate();
+        foreach (PipelineNode node in ChildNodes) {
+            node.Evaluate();
         }
         // Until the overflow window produces output, VentilatorAlert keeps its last value.
         if (bypassOverflowWindow.Output.HasValue) {
-            ObservableValue<bool> n = VentilatorAlert;
             // The alert needs three things: a 1 has just left bypassWindow as overflow, none of
             // the flags still in bypassWindow is 1, and the current CO2 is under 300. That is
             // bypass ending with CO2 still low.
-            bool o = bypassOverflowWindow.Output.Value[0] == 1
+            VentilatorAlert.SetValue(bypassOverflowWindow.Output.Value[0] == 1
                 && bypassSum.SumResult.Value == 0.0
-                && CO2_ET.Value < 300.0;
-            n.SetValue(o);
+                && CO2_ET.Value < 300.0);
         }
     }
     public override void Traverse()
     {
         if (ChildNodes != null) {
-            foreach (PipelineNode e in ChildNodes) {
-                e.Traverse();
+            foreach (PipelineNode node in ChildNodes) {
+                node.Traverse();
             }
         }
     }
@@ -172,22 +166,22 @@ public class VitalsMonitor : PipelineNode
         VentilatorAlert = new ObservableValue<bool>();
         IsOnBypass1 = new ObservableValue<int>();
         IsOnBypass2 = new ObservableValue<int>();
-        List<PipelineNode> d =
+        List<PipelineNode> nodes =
         new List<PipelineNode>();
         // Children run in list order on both Traverse and Evaluate. Each Init method reads a field
         // that an earlier one sets (InitMprrWindow reads MPRR, InitMprrMean reads mprrWindow,
         // InitCo2Sum reads co2Window), and each producer must evaluate before its consumer (the
         // CO2 sum sets IsOnBypass2, which bypassWindow reads), so keep this order.
-        d.Add(new VitalsMonitor.MprrNode(InitMprr));
-        d.Add(new VitalsMonitor.SysDiaMeanNode(InitSysDiaMean));
-        d.Add(new SlidingWindow<double>(InitMprrWindow, 31, 1));
-        d.Add(new MeanNode<double>(InitMprrMean));
-        d.Add(new SlidingWindow<double>(InitCo2Window, 6, 1));
-        d.Add(new SumNode<double>(InitCo2Sum));
-        d.Add(new SlidingWindow<int>(InitBypassWindow, 17, 1));
-        d.Add(new SlidingWindow<int>(InitBypassOverflowWindow, 1, 1));
-        d.Add(new SumNode<int>(InitBypassSum));
-        ChildNodes = d;
+        nodes.Add(new VitalsMonitor.MprrNode(InitMprr));
+        nodes.Add(new VitalsMonitor.SysDiaMeanNode(InitSysDiaMean));
+        nodes.Add(new SlidingWindow<double>(InitMprrWindow, 31, 1));
+        nodes.Add(new MeanNode<double>(InitMprrMean));
+        nodes.Add(new SlidingWindow<double>(InitCo2Window, 6, 1));
+        nodes.Add(new SumNode<double>(InitCo2Sum));
+        nodes.Add(new SlidingWindow<int>(InitBypassWindow, 17, 1));
+        nodes.Add(new SlidingWindow<int>(InitBypassOverflowWindow, 1, 1));
+        nodes.Add(new SumNode<int>(InitBypassSum));
+        ChildNodes = nodes;
     }
     public class MprrNode : PipelineNode
     {
@@ -223,27 +217,22 @@ public class VitalsMonitor : PipelineNode
 
         public override void Evaluate()
         {
-            bool j;
-            if (PSYS.HasValue && PDIA.HasValue)
-                j = PMEAN.HasValue; else j = false;
-            if (!j) {
+            if (!(PSYS.HasValue && PDIA.HasValue && PMEAN.HasValue)) {
                 return;
             }
-            double d;
-            double s;
+            double ratio;
             // A systolic pressure outside 1000 to 20000, or a pulse pressure of zero or less,
             // gives the neutral ratio 3.0. This also keeps the division away from zero and
             // negative divisors.
-            if (!MathUtil.IsInRange<double>(PSYS.Value, 1000.0, 20000.0) || !(PSYS.Value - PDIA.Value > 0)) s = 3.0; else s = PMEAN.Value / (PSYS.Value - PDIA.Value);
-            d = s;
+            if (!MathUtil.IsInRange<double>(PSYS.Value, 1000.0, 20000.0) || !(PSYS.Value - PDIA.Value > 0)) ratio = 3.0; else ratio = PMEAN.Value / (PSYS.Value - PDIA.Value);
             // Near-flat traces give huge ratios. For example, PSYS 9000, PDIA 8900 and PMEAN 8950
             // give 8950 / 100 = 89.5, which is capped back to 3.0. A normal trace such as 12000,
             // 8000, 9000 gives 9000 / 4000 = 2.25.
-            if (d > 35.0)
-                d = 3.0;
+            if (ratio > 35.0)
+                ratio = 3.0;
             // When an input is missing, the method returns early and MPRR keeps its previous
             // value.
-            MPRR.SetValue(d);
+            MPRR.SetValue(ratio);
         }
         public override void Traverse()
         {
@@ -251,8 +240,8 @@ public class VitalsMonitor : PipelineNode
                 initializer(this);
             }
             if (null != ChildNodes) {
-                foreach (PipelineNode d in ChildNodes) {
-                    d.Traverse();
+                foreach (PipelineNode node in ChildNodes) {
+                    node.Traverse();
                 }
             }
         }
@@ -291,18 +280,13 @@ public class VitalsMonitor : PipelineNode
 
         public override void Evaluate()
         {
-            bool i;
-            if (PSYS.HasValue && PDIA.HasValue)
-                i = PMEAN.HasValue; else i = false;
-            if (!i) {
+            if (!(PSYS.HasValue && PDIA.HasValue && PMEAN.HasValue)) {
                 return;
             }
-            ObservableValue<short> j = AreEqual;
             // This is set to 1 only when all three pressures are exactly equal and systolic is
             // within 1000 to 20000. Any spread between them gives 0.
-            short r = (short)((PSYS.Value == PDIA.Value && PDIA.Value == PMEAN.Value
-                && MathUtil.IsInRange<double>(PSYS.Value, 1000.0, 20000.0)) ? 1 : 0);
-            j.SetValue(r);
+            AreEqual.SetValue((short)((PSYS.Value == PDIA.Value && PDIA.Value == PMEAN.Value
+                && MathUtil.IsInRange<double>(PSYS.Value, 1000.0, 20000.0)) ? 1 : 0));
         }
         public override void Traverse()
         {
@@ -310,8 +294,8 @@ public class VitalsMonitor : PipelineNode
                 initializer(this);
             }
             if (null != ChildNodes) {
-                foreach (PipelineNode d in ChildNodes) {
-                    d.Traverse();
+                foreach (PipelineNode node in ChildNodes) {
+                    node.Traverse();
                 }
             }
         }
