@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace Monitoring
 {
     /// <summary>
@@ -112,11 +110,11 @@ namespace Monitoring
                     {
                         // With sum 1.0, 36.9 degrees and age 40: (1.5781 - 0.57564) * (0.088 +
                         // 0.9123) ≈ 1.0025 * 1.0003 ≈ 1.003, which is not low.
-                        mac = ((double)AAMacSum.Value * (-0.0156d * bodyTemperature + 1.5781) * (0.0022*PatientAge + 0.9123));
+                        mac = (AAMacSum.Value * (-0.0156d * bodyTemperature + 1.5781) * (0.0022*PatientAge + 0.9123));
                     }
                     else
                     {
-                        mac = ((double)AAMacSum.Value * (0.0022*PatientAge + 0.9123));
+                        mac = (AAMacSum.Value * (0.0022*PatientAge + 0.9123));
                     }
                     
                     MacResult.SetValue(mac);

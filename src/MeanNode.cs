@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace Monitoring
 {
@@ -54,7 +53,6 @@ namespace Monitoring
                 T[] sortedValues = new T[InputArray.Value.Length];
                 Array.Copy(InputArray.Value, sortedValues, InputArray.Value.Length);
                 Array.Sort<T>(sortedValues);
-                int medianIndex = (sortedValues.Length - 1) / 2;
 
                 // Enumerable.Average throws InvalidOperationException for an empty array, so an
                 // empty input neither sets nor clears the result. For example, {2, 4, 9} gives 5.

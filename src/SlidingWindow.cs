@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Monitoring
 {
@@ -52,10 +51,7 @@ namespace Monitoring
 				{
 					if (interval == 1)
 					{
-						T[] temp = new T[interval];
-						buffer.CopyTo(0, temp, 0, interval);
-						
-						Overflow.SetValue(temp[0]);
+						Overflow.SetValue(buffer[0]);
 					}
 					
 					buffer.RemoveRange(0, interval);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Ralvaria.Util;
 
 namespace Monitoring
 {
