@@ -54,14 +54,13 @@ namespace Monitoring
                 int tokenIndex = fullName.IndexOf("PublicKeyToken=");
                 if (tokenIndex < 0)
                 {
-                    string lowerCaseName = assembly.FullName;
-                    tokenIndex = lowerCaseName.IndexOf("publickeytoken=");
+                    tokenIndex = fullName.IndexOf("publickeytoken=");
                 }
                 if (tokenIndex >= 0)
                 {
                     tokenIndex += 15;
-                    if (assembly.FullName[tokenIndex] == 'n' || assembly.FullName[tokenIndex] == 'N') return null;
-                    string tokenText = assembly.FullName.Substring(tokenIndex, 16);
+                    if (fullName[tokenIndex] == 'n' || fullName[tokenIndex] == 'N') return null;
+                    string tokenText = fullName.Substring(tokenIndex, 16);
                     long tokenValue = long.Parse(tokenText, NumberStyles.HexNumber);
                     byte[] tokenBytes = BitConverter.GetBytes(tokenValue);
                     // BitConverter yields little-endian bytes on usual platforms, and reversing
@@ -116,10 +115,10 @@ namespace Monitoring
             // Header bytes 1 to 3 are read and discarded so that the payload starts at offset 4.
             for (headerIndex = 1; headerIndex < 4; headerIndex++)
             {
-                int headerByte = input.ReadByte();
+                input.ReadByte();
             }
 
-            if ((flags & 0x0000000000000002) != 0)
+            if ((flags & 0x2) != 0)
             {
                 using var des = new DESCryptoServiceProvider();
                 var iv = new byte[8];
@@ -128,7 +127,7 @@ namespace Monitoring
                 input.Read(iv, 0, 8);
                 des.IV = iv;
                 var key = new byte[8];
-                int keyBytesRead = input.Read(key, 0, 8);
+                input.Read(key, 0, 8);
                 bool keyIsEmpty = true;
             
                 foreach (byte b in key)
@@ -165,8 +164,8 @@ namespace Monitoring
                 using var decryptor = des.CreateDecryptor();
                 int inputBlockSize = decryptor.InputBlockSize;
                 int outputBlockSize = decryptor.OutputBlockSize;
-                var outputBlock = new byte[decryptor.OutputBlockSize];
-                var inputBlock = new byte[decryptor.InputBlockSize];
+                var outputBlock = new byte[outputBlockSize];
+                var inputBlock = new byte[inputBlockSize];
                 int position = (int)input.Position;
                 
                 // The strict < keeps the last block for TransformFinalBlock, which removes the
@@ -174,13 +173,13 @@ namespace Monitoring
                 // below.
                 while (position + inputBlockSize < input.Length)
                 {
-                    int blockBytesRead = input.Read(inputBlock, 0, inputBlockSize);
+                    input.Read(inputBlock, 0, inputBlockSize);
                     int transformedCount = decryptor.TransformBlock(inputBlock, 0, inputBlockSize, outputBlock, 0);
                     decryptedBuffer.Write(outputBlock, 0, transformedCount);
                     position += inputBlockSize;
                 }
                 
-                int finalBytesRead = input.Read(inputBlock, 0, (int)(input.Length - position));
+                input.Read(inputBlock, 0, (int)(input.Length - position));
                 var finalBlock = decryptor.TransformFinalBlock(inputBlock, 0, (int)(input.Length - position));
                 decryptedBuffer.Write(finalBlock, 0, finalBlock.Length);
                 
@@ -191,45 +190,37 @@ namespace Monitoring
                 result = decryptedBuffer;
             }
 
-            if ((flags & 0x0000000000000008) != 0)
+            if ((flags & 0x8) != 0)
             {
-                // A failure while inflating is rethrown, so undecoded bytes are never returned.
-                try
+                if(null == inflatedBuffer)
                 {
-                    if(null == inflatedBuffer)
+                    if(int.MinValue == inflatedCapacity)
                     {
-                        if(int.MinValue == inflatedCapacity)
-                        {
-                            inflatedBuffer.Capacity = (int)source.Length * 2;
-                        }
-                        else
-                        {
-                            inflatedBuffer.Capacity = inflatedCapacity;
-                        }
+                        inflatedBuffer.Capacity = (int)source.Length * 2;
                     }
-                    
-                    inflatedBuffer.Position = 0L;
-                    inflatedBuffer.SetLength(0L);
-                    // leaveOpen keeps the caller's stream and the shared buffer usable after disposal.
-                    using var inflater = new DeflateStream(source, CompressionMode.Decompress, true);
-
-                    int chunkSize = 1000;
-                    var chunk = new byte[chunkSize];
-                    int bytesRead;
-
-                    do
+                    else
                     {
-                        // A read may return fewer than 1000 bytes before the end; only 0 ends it.
-                        bytesRead = inflater.Read(chunk, 0, chunkSize);
-                        if (bytesRead > 0) inflatedBuffer.Write(chunk, 0, bytesRead);
-                    } while (bytesRead > 0);
-                    
-                    result = inflatedBuffer;
+                        inflatedBuffer.Capacity = inflatedCapacity;
+                    }
                 }
-                catch (Exception)
+                
+                inflatedBuffer.Position = 0L;
+                inflatedBuffer.SetLength(0L);
+                // leaveOpen keeps the caller's stream and the shared buffer usable after disposal.
+                using var inflater = new DeflateStream(source, CompressionMode.Decompress, true);
+
+                int chunkSize = 1000;
+                var chunk = new byte[chunkSize];
+                int bytesRead;
+
+                do
                 {
-                    throw;
-                }
+                    // A read may return fewer than 1000 bytes before the end; only 0 ends it.
+                    bytesRead = inflater.Read(chunk, 0, chunkSize);
+                    if (bytesRead > 0) inflatedBuffer.Write(chunk, 0, bytesRead);
+                } while (bytesRead > 0);
+                
+                result = inflatedBuffer;
             }
 
             // ToArray copies, so callers never share the static buffer.
@@ -238,7 +229,7 @@ namespace Monitoring
 
             // When no flag was handled, the bytes after the header are returned unchanged.
             byte[] remaining = new byte[input.Length - input.Position];
-            int remainingBytesRead = input.Read(remaining, 0, remaining.Length);
+            input.Read(remaining, 0, remaining.Length);
             return remaining;
         }
     }
