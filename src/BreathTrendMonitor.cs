@@ -42,13 +42,13 @@ namespace Monitoring
             // Order matters: Traverse visits children in list order, and each initialiser binds to
             // a field the previous one sets. The 30-value window is fed from the first window's
             // overflow, not from the live signal.
-            var childOne = new List<PipelineNode>()
+            var childNodes = new List<PipelineNode>()
                                {
                                    new SlidingWindow<double>(InitialiseFirstBuffer, 1, 1),
                                    new SlidingWindow<double>(InitialiseSecondBuffer, 30, 1),
                                    new MedianFilter<double>(InitialiseFirstMedianNode)
                                };
-            ChildNodes = childOne;
+            ChildNodes = childNodes;
         }
 
         public override void Evaluate()

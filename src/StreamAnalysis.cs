@@ -74,7 +74,7 @@ namespace Monitoring
 		public BindableValue<double> PSYS { get; set; }
 		public ObservableValue<bool> ShouldSuppress { get; set; }
 		
-		SlidingWindow<double> rb4;
+		SlidingWindow<double> recentWindow;
 		
 		double avg_psys_nice = 110;
 		double std_psys_nice = 19;
@@ -86,7 +86,7 @@ namespace Monitoring
 			ShouldSuppress = new ObservableValue<bool>();
 			
 			ChildNodes = new List<PipelineNode>();
-			ChildNodes.Add(new SlidingWindow<double>(ChildUpdate4, 4, 1));
+			ChildNodes.Add(new SlidingWindow<double>(InitRecentWindow, 4, 1));
 		}
 		
 		public override void Evaluate ()
@@ -94,12 +94,12 @@ namespace Monitoring
 			// Children run first, so the window already holds the current PSYS.
 			foreach (PipelineNode node in ChildNodes)
 				node.Evaluate();
-			// rb4 stays null until Traverse has run. Suppress above 136.6 (110 + 1.4 × 19) unless
-			// the oldest of four readings exceeds the newest by 21.99 or more. Until the window is
-			// full, ShouldSuppress keeps its last value.
-			if (rb4 != null && rb4.Output.HasValue)
+			// recentWindow stays null until Traverse has run. Suppress above 136.6 (110 + 1.4 × 19)
+			// unless the oldest of four readings exceeds the newest by 21.99 or more. Until the
+			// window is full, ShouldSuppress keeps its last value.
+			if (recentWindow != null && recentWindow.Output.HasValue)
 				ShouldSuppress.SetValue(PSYS.Value > avg_psys_nice + 1.4 * std_psys_nice &&
-				                        rb4.Output.Value[0] - rb4.Output.Value[3] < 3 * ci_psys_nice);
+				                        recentWindow.Output.Value[0] - recentWindow.Output.Value[3] < 3 * ci_psys_nice);
 			
 		}
 		
@@ -110,10 +110,10 @@ namespace Monitoring
 					node.Traverse();
 		}
 		
-		private void ChildUpdate4(SlidingWindow<Double> rb)
+		private void InitRecentWindow(SlidingWindow<Double> window)
 		{
-			rb.Input = PSYS;
-			rb4 = rb;
+			window.Input = PSYS;
+			recentWindow = window;
 		}
 	}
 }
