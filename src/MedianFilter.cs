@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace Monitoring
 {
@@ -50,7 +49,7 @@ namespace Monitoring
         {
             // Pre-order: this node's callback runs before any child is traversed.
             if (null != traverseCallback) traverseCallback(this);
-            if (null != ChildNodes) using (IEnumerator<PipelineNode> enumerator = ChildNodes.GetEnumerator()) while (enumerator.MoveNext()) enumerator.Current.Traverse();
+            if (null != ChildNodes) foreach (PipelineNode node in ChildNodes) node.Traverse();
         }
     }
 

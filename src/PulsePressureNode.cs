@@ -188,25 +188,9 @@ namespace Monitoring
 		void
 		Evaluate()
 		{
-			System.Collections.Generic.IEnumerator<
-				PipelineNode>
-
-			enumerator
-			=
-			this.ChildNodes.GetEnumerator();
-
-			try
+			foreach(PipelineNode node in this.ChildNodes)
 			{
-				while(enumerator.MoveNext())
-				{
-					enumerator.Current.Evaluate();
-				}
-			}
-			finally
-			{
-				if(enumerator != null)
-
-					enumerator.Dispose();
+				node.Evaluate();
 			}
 
 			// When either bound has no value, the previous percentage is kept, not cleared.
@@ -249,25 +233,9 @@ namespace Monitoring
 
 				traverseCallback(this);
 
-			System.Collections.Generic.IEnumerator<
-				PipelineNode>
-
-			enumerator
-			=
-			this.ChildNodes.GetEnumerator();
-
-			try
+			foreach(PipelineNode node in this.ChildNodes)
 			{
-				while(enumerator.MoveNext())
-				{
-					enumerator.Current.Traverse();
-				}
-			}
-			finally
-			{
-				if(enumerator != null)
-                
-					enumerator.Dispose();
+				node.Traverse();
 			}
 		}
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace Monitoring
 {
@@ -88,7 +87,7 @@ namespace Monitoring
         public override void Traverse()
         {
             if (null != traverseCallback) traverseCallback(this);
-            if (null != ChildNodes) using (IEnumerator<PipelineNode> enumerator = ChildNodes.GetEnumerator()) while (enumerator.MoveNext()) enumerator.Current.Traverse();
+            if (null != ChildNodes) foreach (PipelineNode node in ChildNodes) node.Traverse();
         }
     }
 
